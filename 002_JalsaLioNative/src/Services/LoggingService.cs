@@ -3,6 +3,7 @@
  * PurgeExistingLogs or Write call deletes the log file under the local application data folder,
  * and every later call returns at once.
  */
+using System.IO;
 using JalsaLio.Native.Services.Interfaces;
 
 namespace JalsaLio.Native.Services;
