@@ -1,9 +1,12 @@
 /*
- * Points HOME, the XDG folders and the working directory at a fresh temporary folder before any
+ * Points HOME, the XDG folders, TMPDIR and the working directory at a fresh temporary folder before any
  * project type is used, because both programs compute their data paths once per process and the
  * installer deletes some of them recursively.
  */
 using System.Runtime.CompilerServices;
+
+// The installer's uninstall deletes the app data folders that the receiver tests write in.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace JalsaLio.Tests;
 
@@ -15,7 +18,7 @@ internal static class TestSandbox
     internal static void Initialize()
     {
         Root = Path.Combine(Path.GetTempPath(), "jalsalio-tests-" + Guid.NewGuid().ToString("N"));
-        foreach (var (variable, folder) in new[] { ("HOME", "home"), ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data") })
+        foreach (var (variable, folder) in new[] { ("HOME", "home"), ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data"), ("TMPDIR", "tmp") })
         {
             var path = Path.Combine(Root, folder);
             Directory.CreateDirectory(path);
