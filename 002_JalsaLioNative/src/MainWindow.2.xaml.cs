@@ -37,65 +37,17 @@ public partial class MainWindow : Window
     /// </summary>
     private const double DesignWindowWidth = WindowFitHelper.DefaultDesignWidth;
     private const double DesignWindowHeight = WindowFitHelper.DefaultDesignHeight;
-    /// <summary>
-    /// Both ActivityList and PopupActivityList use this one collection, so they always show the
-    /// same rows, and its count decides whether the notifications popup shows its empty text.
-    /// </summary>
-    private readonly ObservableCollection<ActivityRow> _activityItems = [];
-    private readonly List<ActivityItem> _rawActivityItems = [];
-    /// <summary>
-    /// FileList is bound only to _visibleFiles, so the files list shows just what is placed there,
-    /// not the whole of _files.
-    /// </summary>
-    private readonly BulkObservableCollection<SavedCapture> _files = [];
-    private readonly BulkObservableCollection<SavedCapture> _visibleFiles = [];
-    private readonly ObservableCollection<DeviceRow> _devices = [];
-    private readonly ObservableCollection<DeviceRow> _blockedDevices = [];
-    private readonly ISettingsService _settingsService;
-    private readonly ILoggingService _logger;
-    private readonly IAppInfoService _appInfoService;
-    private readonly ISupportInfoService _supportInfoService;
-    private readonly IClipboardService _clipboardService;
-    private readonly IQrScannerService _qrScannerService;
-    private CaptureFilterState _capturesFilterState = CaptureFilterState.All;
+    private CapturesDayFilter _capturesFilterState = CapturesDayFilter.All;
     private SavedCapture? _selectedCapture;
     private DateTime? _capturesFilterDate;
-    /// <summary>
-    /// These defaults are taken once, when the window is built: a window created on day D starts
-    /// with a range from D minus seven days to D.
-    /// </summary>
-    private DateTime? _customFilterFromDate = DateTime.Today.AddDays(-7);
-    private DateTime? _customFilterToDate = DateTime.Today;
     private DeviceRow? _selectedDevice;
     private IReadOnlyList<SavedCapture> _previousVisibleFiles = [];
-    /// <summary>
-    /// RefreshRuntimeStatus reads this for uptime and ApplyTheme re-renders from it; while it is
-    /// null, uptime shows zero and the theme change skips the re-render.
-    /// </summary>
-    private ServerState? _lastState;
-    private AppConfig _config;
-    private JalsaLioServer _server;
     private SavedCapture? _latestCapture;
     private ImageSource? _latestCaptureSource;
-    /// <summary>
-    /// The next three flags decide whether a resize of the viewer image resets its zoom; if all are
-    /// false, the image keeps its current transform.
-    /// </summary>
-    private bool _isCaptureViewerFullScreen;
-    private bool _captureViewerShowsLatest;
-    private bool _captureViewerLiveUpdates;
     private SavedCapture? _captureViewerCapture;
     private ImageSource? _captureViewerImageSource;
     private Forms.NotifyIcon? _notifyIcon;
     private bool _isExiting;
-    private string _lastRenderedPairingPayload = "";
-    private DispatcherTimer? _pairingExpiryTimer;
-    private DispatcherTimer? _runtimeStatusTimer;
-    /// <summary>
-    /// While a pan is in progress, viewport resizes do not reapply the default zoom, so a drag is
-    /// never undone halfway.
-    /// </summary>
-    private bool _isPanningCaptureViewer;
     private Point _capturePanOrigin;
     private double _captureViewerHorizontalOffset;
     private double _captureViewerVerticalOffset;
@@ -105,8 +57,6 @@ public partial class MainWindow : Window
     private IntPtr _windowHandle = IntPtr.Zero;
     private MainWindowLocationState _windowLocationState;
     private DateTime _lastWindowPlacementSaveTimeUtc = DateTime.MinValue;
-    private DispatcherTimer? _windowPlacementSaveTimer;
-    private WindowFitHelper? _windowFitHelper;
 
     /// <summary>
     /// Subscriptions, control setup, the timers and the Loaded handler are all wired here; the

@@ -23,7 +23,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using JalsaLio.Native.Controls;
-using JalsaLio.Native.Themes;
 using DrawingColor = System.Drawing.Color;
 using DrawingFont = System.Drawing.Font;
 using WindowsClipboard = System.Windows.Clipboard;

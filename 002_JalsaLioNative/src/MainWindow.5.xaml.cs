@@ -27,11 +27,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using ClosedXML.Excel;
 using QRCoder;
-using JalsaLio.Native.Core;
-using JalsaLio.Native.Device;
-using JalsaLio.Native.Media;
 using JalsaLio.Native.Models;
-using JalsaLio.Native.UI;
 using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 

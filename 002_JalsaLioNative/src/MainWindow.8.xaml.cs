@@ -309,6 +309,11 @@ public partial class MainWindow : Window
 
     private enum CapturesDayFilter { All, Today, Yesterday, Custom }
     private enum PairingStatusTone { Ready, Warning, Error }
-    private enum PendingDeviceActionKind { RemoveTrusted, RemoveBlocked, BlockTrusted }
+    private enum PendingDeviceActionKind { None, RemoveTrusted, RemoveBlocked, BlockTrusted, Block, Unblock }
     private enum TrayMenuIcon { Open, Quit }
+
+    /// <summary>
+    /// Kept for the window's saved location; it carries no values of its own.
+    /// </summary>
+    private struct MainWindowLocationState { }
 }

@@ -68,12 +68,6 @@ public partial class MainWindow : WpfWindow
     private const double PreviewZoomStep = 1.3;
     private const double LivePreviewFixedZoom = 1.30;
     /// <summary>
-    /// Design size of 1456 by 780; at the MaxWorkspaceScale cap of 1.45 it would span about 2111 by
-    /// 1131 units.
-    /// </summary>
-    private const double DesignWindowWidth = 1456;
-    private const double DesignWindowHeight = 780;
-    /// <summary>
     /// Thresholds of 2048 wide and 1100 high sit just below the design size scaled by 1.45 (about
     /// 2111 by 1131).
     /// </summary>
@@ -107,16 +101,16 @@ public partial class MainWindow : WpfWindow
     /// _activityItems is an ObservableCollection, so bound controls are notified of changes;
     /// _rawActivityItems is a plain List that raises no notifications.
     /// </summary>
-    private readonly ObservableCollection<ActivityRow> _activityItems;
-    private readonly List<ActivityItem> _rawActivityItems;
+    private readonly ObservableCollection<ActivityRow> _activityItems = [];
+    private readonly List<ActivityItem> _rawActivityItems = [];
     /// <summary>
     /// _files and _visibleFiles hold the same element type, SavedCapture, in two separate
     /// collections.
     /// </summary>
-    private readonly BulkObservableCollection<SavedCapture> _files;
-    private readonly BulkObservableCollection<SavedCapture> _visibleFiles;
-    private readonly ObservableCollection<DeviceRow> _devices;
-    private readonly ObservableCollection<DeviceRow> _blockedDevices;
+    private readonly BulkObservableCollection<SavedCapture> _files = [];
+    private readonly BulkObservableCollection<SavedCapture> _visibleFiles = [];
+    private readonly ObservableCollection<DeviceRow> _devices = [];
+    private readonly ObservableCollection<DeviceRow> _blockedDevices = [];
     /// <summary>
     /// Nullable, so it has no value until one is assigned.
     /// </summary>
