@@ -384,6 +384,89 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Sidebar navigation. Dashboard is also reached from code with a null sender, after startup
+    /// and from the notifications popup.
+    /// </summary>
+    private void ShowDashboard(object? sender, RoutedEventArgs e) => ShowOnly(DashboardView);
+    private void ShowDevices(object sender, RoutedEventArgs e) => ShowOnly(DevicesView);
+    private void ShowFiles(object sender, RoutedEventArgs e) => ShowOnly(FilesView);
+    private void ShowSettings(object sender, RoutedEventArgs e) => ShowOnly(SettingsView);
+
+    /// <summary>
+    /// RenderState fills diagnostics and deployment only while About is visible, so they are
+    /// rendered here once the page is shown, from one state snapshot.
+    /// </summary>
+    private void ShowAbout(object sender, RoutedEventArgs e)
+    {
+        ShowOnly(AboutView);
+        var state = _lastState ?? _server.GetState();
+        RunDiagnostics(state);
+        RenderDeploymentInfo(state);
+    }
+
+    /// <summary>
+    /// Opens the link dialog over the current page. The pressed control gets focus back when the
+    /// dialog closes; a code that has expired or will within a minute is replaced first, and the
+    /// forced replay makes the QR play its particle reveal once the dialog is visible.
+    /// </summary>
+    private void ShowLink(object sender, RoutedEventArgs e)
+    {
+        _linkReturnFocus = sender as FrameworkElement;
+        if (IsPairingExpiringSoon(_server.GetState(), TimeSpan.FromMinutes(1)))
+        {
+            _server.RotatePairingKey();
+        }
+
+        RevealLinkDialog();
+        _forceQrParticleReplay = true;
+        RenderState(_server.GetState());
+    }
+
+    private void CloseLinkDeviceDialogClick(object sender, RoutedEventArgs e) => BeginLinkDialogExit();
+
+    /// <summary>
+    /// A press on the dimmed backdrop closes the dialog. Presses on the card are marked handled by
+    /// the card's own handler, so they never bubble up to here.
+    /// </summary>
+    private void LinkDeviceDialogBackdrop_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        BeginLinkDialogExit();
+        e.Handled = true;
+    }
+
+    private void LinkDeviceCard_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => e.Handled = true;
+
+    /// <summary>
+    /// A new key and token give a new payload, so RefreshPairingQr redraws the QR with its reveal.
+    /// </summary>
+    private void RotatePairingKey(object sender, RoutedEventArgs e)
+    {
+        _server.RotatePairingKey();
+        RenderState(_server.GetState());
+    }
+
+    /// <summary>
+    /// The button is enabled only while a slot is free and the code is live, so the copied code is
+    /// the one the dialog shows.
+    /// </summary>
+    private void CopyPairingCode(object sender, RoutedEventArgs e)
+    {
+        var state = _lastState ?? _server.GetState();
+        _clipboardService.SetText(state.PairingKey);
+        ShowQrRenameToast($"✓ Pairing code {FormatPairingKeyForDisplay(state.PairingKey)} copied", true);
+    }
+
+    /// <summary>
+    /// A phone has just paired: the link dialog, when open, closes and a toast names the device.
+    /// The server's own StateChanged redraws the device lists.
+    /// </summary>
+    private void HandleDevicePaired(Models.DeviceSummary device)
+    {
+        BeginLinkDialogExit();
+        ShowQrRenameToast($"✓ Linked {(string.IsNullOrWhiteSpace(device.Name) ? device.Id : device.Name)}", true);
+    }
+
+    /// <summary>
     /// Returns 1.0 unless both client dimensions exceed their high-resolution thresholds; otherwise
     /// it takes the smaller of the two ratios, rounds it to three decimals and clamps it between
     /// 1.0 and MaxWorkspaceScale, so a client twice the threshold width but 1.5 times the threshold

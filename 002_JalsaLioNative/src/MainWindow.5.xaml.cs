@@ -513,6 +513,157 @@ namespace JalsaLio.Native
             EmptyFilePreviewText.Visibility = Visibility.Visible;
         }
 
+        private void RefreshFiles(object sender, RoutedEventArgs e) => RefreshFilesList();
+
+        /// <summary>
+        /// The inverse of ClearFilePreview: it shows the selected capture at full resolution with
+        /// its details line. Selection changes raised while RefreshFilesList replaces the lists
+        /// are skipped, since the list restores the same selection right after.
+        /// </summary>
+        private void PreviewSelectedFile(object sender, SelectionChangedEventArgs e)
+        {
+            if (_isRefreshingFiles) return;
+            if (FileList.SelectedItem is not SavedCapture capture)
+            {
+                ClearFilePreview();
+                return;
+            }
+
+            // Only JPEG and PNG files are decoded; any other file keeps the empty-preview text.
+            TryLoadFullResolutionCapture(capture, out var preview);
+            FilePreviewImage.Source = preview;
+            ResetPreviewZoom(FilePreviewImage);
+            FileDetailsText.Text = $"{capture.FileName} | {capture.Format} | {FormatBytes(capture.DataLength)} | {capture.ReceivedAt:g}";
+            FileDetailsText.Visibility = Visibility.Visible;
+            EmptyFilePreviewText.Text = preview == null ? "Preview unavailable for this file" : "";
+            EmptyFilePreviewText.Visibility = preview == null ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Opens the storage folder in Explorer, from the Captures header or from Settings.
+        /// </summary>
+        private void OpenFilesFolder(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo(_server.GetState().StoragePath) { UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                AddActivity(new ActivityItem(Guid.NewGuid().ToString("N"), "error", "Unable to open captures folder: " + ex.Message, DateTimeOffset.Now));
+            }
+        }
+
+        /// <summary>
+        /// Writes the captures the list shows now, under its current filter, to an .xlsx file the
+        /// user picks: one row per capture, newest first, then an "export" activity.
+        /// </summary>
+        private void ExportCapturesXlsx(object sender, RoutedEventArgs e)
+        {
+            var dialog = new SaveFileDialog
+            {
+                Title = "Export captures",
+                Filter = "Excel workbook (*.xlsx)|*.xlsx",
+                DefaultExt = ".xlsx",
+                FileName = $"JalsaLio captures {DateTime.Now:yyyy-MM-dd HHmm}.xlsx"
+            };
+            if (dialog.ShowDialog(this) != true) return;
+
+            try
+            {
+                using var workbook = new XLWorkbook();
+                var sheet = workbook.Worksheets.Add("Captures");
+                string[] headers = ["File", "Device", "Folder", "Received", "Size (bytes)", "Dimensions"];
+                for (var column = 0; column < headers.Length; column++) sheet.Cell(1, column + 1).Value = headers[column];
+                sheet.Row(1).Style.Font.Bold = true;
+                sheet.Column(4).Style.DateFormat.Format = "yyyy-mm-dd hh:mm:ss";
+                var row = 2;
+                foreach (var capture in _visibleFiles)
+                {
+                    sheet.Cell(row, 1).Value = capture.FileName;
+                    sheet.Cell(row, 2).Value = capture.DisplayDevice;
+                    sheet.Cell(row, 3).Value = capture.FolderName;
+                    sheet.Cell(row, 4).Value = capture.ReceivedAt.LocalDateTime;
+                    sheet.Cell(row, 5).Value = capture.DataLength;
+                    // Width and height are unknown (0) for FILE captures, which leaves the cell empty.
+                    sheet.Cell(row, 6).Value = capture.Width > 0 && capture.Height > 0 ? $"{capture.Width} × {capture.Height}" : "";
+                    row++;
+                }
+
+                workbook.SaveAs(dialog.FileName);
+                AddActivity(new ActivityItem(Guid.NewGuid().ToString("N"), "export", $"Exported {_visibleFiles.Count} captures to {Path.GetFileName(dialog.FileName)}", DateTimeOffset.Now));
+            }
+            catch (Exception ex)
+            {
+                _logger.Write("Capture export failed", ex);
+                AddActivity(new ActivityItem(Guid.NewGuid().ToString("N"), "error", "Export failed: " + ex.Message, DateTimeOffset.Now));
+            }
+        }
+
+        /// <summary>
+        /// Points the receiver at another storage folder; RenderState then writes the new path
+        /// into the settings, and the captures list is read again.
+        /// </summary>
+        private void ChooseStorageFolder(object sender, RoutedEventArgs e)
+        {
+            var current = _server.GetState().StoragePath;
+            var dialog = new OpenFolderDialog { Title = "Choose where captures are saved", InitialDirectory = current };
+            if (dialog.ShowDialog(this) != true || SameFolderPath(dialog.FolderName, current)) return;
+
+            _server.SetStoragePath(dialog.FolderName);
+            RenderState(_server.GetState());
+            RefreshFilesList();
+        }
+
+        /// <summary>
+        /// New captures go to the chosen folder, which must lie under the storage folder; choosing
+        /// the storage folder itself selects the main folder. The choice is kept in the settings so
+        /// the receiver starts with it next time.
+        /// </summary>
+        private void ChooseCaptureSubfolder(object sender, RoutedEventArgs e)
+        {
+            var storagePath = _server.GetState().StoragePath;
+            var dialog = new OpenFolderDialog { Title = "Choose a capture folder inside the storage folder", InitialDirectory = storagePath };
+            if (dialog.ShowDialog(this) != true) return;
+
+            var subfolder = SameFolderPath(dialog.FolderName, storagePath) ? "" : Path.GetRelativePath(storagePath, dialog.FolderName);
+            if (Path.IsPathRooted(subfolder) || subfolder == ".." || subfolder.StartsWith(".." + Path.DirectorySeparatorChar))
+            {
+                ShowQrRenameToast("Choose a folder inside the storage folder", false);
+                return;
+            }
+
+            _server.SelectCaptureSubfolder(subfolder);
+            _config.CaptureSubfolder = subfolder;
+            _settingsService.Save();
+            RefreshCaptureSubfolderText();
+        }
+
+        /// <summary>
+        /// Shows the folder the receiver saves into now, which a phone can also change.
+        /// </summary>
+        private void RefreshCaptureSubfolderText()
+        {
+            var selected = _server.GetState().SelectedFolder;
+            CaptureSubfolderText.Text = string.IsNullOrWhiteSpace(selected) ? "Main folder" : selected;
+        }
+
+        /// <summary>
+        /// Runs before the receiver starts: a storage folder that cannot be created, for example on
+        /// a drive that is no longer attached, is reported in the activity feed.
+        /// </summary>
+        private void ShowStoragePathWarning()
+        {
+            try
+            {
+                Directory.CreateDirectory(_config.StoragePath);
+            }
+            catch (Exception ex)
+            {
+                AddActivity(new ActivityItem(Guid.NewGuid().ToString("N"), "warning", $"Storage folder unavailable: {_config.StoragePath} ({ex.Message})", DateTimeOffset.Now));
+            }
+        }
+
         /// <summary>
         /// Clearing the feed is a two-step action: this shows the confirmation overlay, and
         /// ConfirmClearFeed does the work.

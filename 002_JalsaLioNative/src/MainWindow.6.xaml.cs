@@ -343,6 +343,62 @@ public partial class MainWindow : System.Windows.Window
     }
 
     /// <summary>
+    /// Shared by the top-bar and Devices toggles. A stopped receiver starts at once, and a running
+    /// one stops at once when no phone is connected; otherwise the stop dialog first says how many
+    /// phones would be cut off.
+    /// </summary>
+    private async void ToggleServer(object sender, System.Windows.RoutedEventArgs e)
+    {
+        var state = _server.GetState();
+        if (state.Running && state.Stats.ConnectedDevices > 0)
+        {
+            var count = state.Stats.ConnectedDevices;
+            StopDialogDeviceCountText.Text = $"{count} connected device{(count == 1 ? "" : "s")} will be disconnected.";
+            StopReceiverDialog.Visibility = System.Windows.Visibility.Visible;
+            return;
+        }
+
+        await SetReceiverRunningAsync(!state.Running);
+    }
+
+    private void CancelStopReceiver(object sender, System.Windows.RoutedEventArgs e)
+    {
+        StopReceiverDialog.Visibility = System.Windows.Visibility.Collapsed;
+    }
+
+    private async void ConfirmStopReceiver(object sender, System.Windows.RoutedEventArgs e)
+    {
+        StopReceiverDialog.Visibility = System.Windows.Visibility.Collapsed;
+        await SetReceiverRunningAsync(false);
+    }
+
+    /// <summary>
+    /// Starts or stops the receiver, then draws the state it ends in. A failure, such as a port
+    /// already in use, is logged and added as an error activity instead of escaping the async
+    /// click handlers.
+    /// </summary>
+    private async Task SetReceiverRunningAsync(bool run)
+    {
+        try
+        {
+            await (run ? _server.StartAsync() : _server.StopAsync());
+        }
+        catch (Exception ex)
+        {
+            _logger.Write(run ? "Receiver start failed" : "Receiver stop failed", ex);
+            AddActivity(new ActivityItem(
+                Guid.NewGuid().ToString("N"),
+                "error",
+                (run ? "Receiver start failed: " : "Receiver stop failed: ") + ex.Message,
+                DateTimeOffset.Now));
+        }
+
+        RenderState(_server.GetState());
+    }
+
+    private void RefreshDevices(object sender, System.Windows.RoutedEventArgs e) => RenderState(_server.GetState());
+
+    /// <summary>
     /// Single-click handler for the latest preview. After a double-click this handler runs once
     /// more on the following mouse-up; the suppress flag makes it swallow that event instead of
     /// reopening the viewer in windowed mode.
