@@ -5,7 +5,8 @@
  * transition does nothing. ShowOnly switches pages, hiding the dialog at once and then recomputing
  * layout both immediately and again after the layout pass. UpdateDashboardViewportMetrics derives
  * a workspace scale from the client size, converts the size to logical units, and picks sidebar,
- * top-bar, padding and dashboard arrangements from fixed breakpoints.
+ * top-bar, padding and dashboard arrangements from fixed breakpoints. The sidebar buttons and the
+ * link dialog's own controls (open, close, backdrop, new code, copy) are handled here too.
  */
 using System;
 using System.Collections.Concurrent;

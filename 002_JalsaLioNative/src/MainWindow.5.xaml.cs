@@ -5,7 +5,9 @@
  * through SetCapturesDayFilter. _files holds every saved capture, and _visibleFiles holds the
  * filtered subset the list shows. The _isInitializingCustomDateFilter flag must be raised whenever
  * the date pickers are set from code, so that their change handler does not apply the filter a
- * second time. Device buttons pass a device id in Tag and only open a confirmation dialog.
+ * second time. Device buttons pass a device id in Tag and only open a confirmation dialog. The
+ * selected capture is previewed at full size, the visible list can be exported to an .xlsx file,
+ * and the storage folder and the capture subfolder under it are chosen here.
  */
 using System;
 using System.Collections.Concurrent;

@@ -6,7 +6,8 @@
  * selected capture opens in one shared viewer overlay, whose flags decide its default zoom and its
  * suffix label. Mouse-wheel and click zoom work by editing each image's `MatrixTransform`. Key
  * presses reach the QR scanner service first, then drive F11 fullscreen and an ordered Escape
- * chain that closes the topmost overlay.
+ * chain that closes the topmost overlay. The receiver is started and stopped here as well, with
+ * a confirmation while phones are connected.
  */
 using System.Collections.Concurrent;
 using System.Drawing;
