@@ -96,7 +96,8 @@ public sealed class JalsaLioServer
     /// </summary>
     private readonly object _fileLock = new();
     private readonly int _port;
-    private readonly PairingRateLimiter _rateLimiter = new();
+    private readonly Func<long> _nowMs;
+    private readonly PairingRateLimiter _rateLimiter;
     private readonly Dictionary<string, DeviceTrust> _trusted = new(StringComparer.Ordinal);
     private readonly Dictionary<string, BlockedDeviceRecord> _blocked = new(StringComparer.Ordinal);
     private readonly Dictionary<string, ContinuitySession> _sessions = new(StringComparer.Ordinal);
@@ -126,7 +127,18 @@ public sealed class JalsaLioServer
     /// pool thread at startup, so it must stay free of WPF types.
     /// </summary>
     public JalsaLioServer(string storagePath, int? port, string captureSubfolder)
+        : this(storagePath, port, captureSubfolder, () => DateTimeOffset.Now.ToUnixTimeMilliseconds())
     {
+    }
+
+    /// <summary>
+    /// Takes the clock (Unix milliseconds) as a function, as PairingRateLimiter does, so pairing
+    /// expiry, lock-outs and last-seen times can follow a supplied time.
+    /// </summary>
+    internal JalsaLioServer(string storagePath, int? port, string captureSubfolder, Func<long> nowMs)
+    {
+        _nowMs = nowMs;
+        _rateLimiter = new PairingRateLimiter(nowMs);
         _port = port ?? DefaultPort;
         _storagePath = Path.GetFullPath(storagePath);
         LoadTrustStore();
@@ -152,7 +164,7 @@ public sealed class JalsaLioServer
     public Func<bool, Task<DesktopRuntimeState>>? SetDesktopWindowOpenAsync { get; set; }
     public Action? QuitRequested { get; set; }
 
-    public string TrustStorePath { get; } = Path.Combine(
+    private string TrustStorePath { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "JalsaLio", "device-trust.dat");
 
     public string LegacyTrustStorePath { get; } = Path.Combine(
@@ -337,20 +349,19 @@ public sealed class JalsaLioServer
         {
             _pairingKey = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6", CultureInfo.InvariantCulture);
             _pairingToken = JalsaLioCrypto.NewSecret(16);
-            _pairingExpiresAt = DateTimeOffset.Now.Add(PairingLifetime).ToUnixTimeMilliseconds();
+            _pairingExpiresAt = _nowMs() + (long)PairingLifetime.TotalMilliseconds;
         }
 
         return GetState();
     }
 
     /// <summary>
-    /// Points new captures at another storage folder (created when missing). The selected
-    /// subfolder name is kept.
+    /// Points new captures, and the paths phones may name, at another storage folder. The
+    /// selected subfolder name is kept.
     /// </summary>
     public ServerState SetStoragePath(string storagePath)
     {
         var fullPath = Path.GetFullPath(storagePath);
-        Directory.CreateDirectory(fullPath);
         lock (_lock)
         {
             _storagePath = fullPath;
@@ -599,7 +610,14 @@ public sealed class JalsaLioServer
                 else
                 {
                     accepted = true;
-                    (reply, after) = await RunCommandAsync(header, body);
+                    try
+                    {
+                        (reply, after) = await RunCommandAsync(header, body);
+                    }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                    {
+                        reply = Error(ex.Message);
+                    }
                 }
 
                 if (accepted && active is null)
@@ -655,7 +673,7 @@ public sealed class JalsaLioServer
             }
 
             _rateLimiter.RegisterSuccess(remote);
-            var now = DateTimeOffset.Now.ToUnixTimeMilliseconds();
+            var now = _nowMs();
             if (now > _pairingExpiresAt)
             {
                 return (Error("Pairing code expired"), null);
@@ -758,7 +776,7 @@ public sealed class JalsaLioServer
                 return "Body does not match bodySha256";
             }
 
-            var now = DateTimeOffset.Now.ToUnixTimeMilliseconds();
+            var now = _nowMs();
             trust.LastSeen = now;
             trust.RemoteAddress = remote;
             if (trust.DevicePublicKey.Length == 0 && JalsaLioCrypto.FingerprintPublicKey(header.DevicePublicKey).Length > 0)
@@ -1117,8 +1135,8 @@ public sealed class JalsaLioServer
                     && _trusted.TryGetValue(deviceId, out var trust))
                 {
                     session.LastSequence = sequence;
-                    session.LastSeen = DateTimeOffset.Now;
-                    trust.LastSeen = session.LastSeen.ToUnixTimeMilliseconds();
+                    trust.LastSeen = _nowMs();
+                    session.LastSeen = DateTimeOffset.FromUnixTimeMilliseconds(trust.LastSeen);
                 }
             }
         }
