@@ -703,10 +703,10 @@ namespace JalsaLio.Native
             // Buttons carry the device id string in Tag; any other sender or tag is ignored.
             if (sender is not Button button || button.Tag is not string deviceId) return;
             // The id is looked up among active devices first and then among blocked ones; the
-            // row's IsBlocked flag decides whether the dialog offers block or unblock.
+            // row's IsBlocked flag decides whether the dialog removes a blocked or a trusted entry.
             var row = _devices.FirstOrDefault(d => d.Id == deviceId) ?? _blockedDevices.FirstOrDefault(d => d.Id == deviceId);
             if (row == null) return;
-            ShowDeviceActionDialog(row, row.IsBlocked ? PendingDeviceActionKind.Unblock : PendingDeviceActionKind.Block);
+            ShowDeviceActionDialog(row, row.IsBlocked ? PendingDeviceActionKind.RemoveBlocked : PendingDeviceActionKind.RemoveTrusted);
         }
 
         private void RemoveBlockedDevice(object sender, RoutedEventArgs e)
