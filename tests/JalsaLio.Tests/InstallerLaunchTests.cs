@@ -89,15 +89,12 @@ public class InstallerLaunchTests
         Assert.True(File.Exists(keep));
         Assert.Empty(reports);
     }
+}
 
-    private sealed class SyncProgress(List<InstallerProgress> reports) : IProgress<InstallerProgress>
-    {
-        public void Report(InstallerProgress value)
-        {
-            lock (reports)
-            {
-                reports.Add(value);
-            }
-        }
-    }
+/// <summary>
+/// Records every report on the engine's own thread, unlike Progress, which posts them later.
+/// </summary>
+internal sealed class SyncProgress(List<InstallerProgress> reports) : IProgress<InstallerProgress>
+{
+    public void Report(InstallerProgress value) => reports.Add(value);
 }
