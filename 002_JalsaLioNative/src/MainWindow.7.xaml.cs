@@ -586,5 +586,8 @@ public partial class MainWindow : Window
         // Help guide dialog
         helpGoToAboutButton.Click += GoToAboutFromHelp;
         closeHelpGuideButton.Click += CloseHelpGuide;
+
+        // Window content: sidebar, top bar, the five views and the overlays (MainWindow.Layout.cs)
+        BuildWindowLayout();
     }
 }
