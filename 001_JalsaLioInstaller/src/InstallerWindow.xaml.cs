@@ -24,6 +24,10 @@ public partial class InstallerWindow : Window
     private bool _existingInstallRemoved;
     private bool _isBusy;
     private bool _isDone;
+    /// <summary>
+    /// False while the preflight snapshot of the chosen target says its drive is too small.
+    /// </summary>
+    private bool _targetHasSpace = true;
 
     public InstallerWindow(InstallerMode mode)
     {
@@ -89,6 +93,9 @@ public partial class InstallerWindow : Window
         {
             SpaceText.Text += ". Not enough free space.";
         }
+
+        _targetHasSpace = snapshot.HasEnoughSpace;
+        PrimaryButton.IsEnabled = !_isBusy && !_isDone && _targetHasSpace;
 
         RunningAppText.Visibility = snapshot.AppProcessRunning ? Visibility.Visible : Visibility.Collapsed;
         var existing = snapshot.ExistingInstall;
@@ -210,7 +217,7 @@ public partial class InstallerWindow : Window
     {
         _isBusy = busy;
         CancelButton.IsEnabled = busy && cancellable;
-        PrimaryButton.IsEnabled = !busy && !_isDone;
+        PrimaryButton.IsEnabled = !busy && !_isDone && _targetHasSpace;
         RemoveExistingButton.IsEnabled = !busy;
         CloseButton.IsEnabled = !busy;
         InstallPanel.IsEnabled = !busy && !_isDone;

@@ -550,7 +550,7 @@ public partial class MainWindow
             LinkStatePill,
             Gap(Caption("Pairing code", 12), top: 16),
             Styled(PairingKeyText, 25, bold: true),
-            Gap(Row(Styled(CopyPairingCodeButton, "Copy code", "PrimaryButton"), Gap(Styled(rotatePairingKeyButton, "New code"), left: 8)), top: 10),
+            Gap(Row(Styled(CopyPairingCodeButton, "Copy code", "PrimaryButton"), Gap(Styled(rotatePairingKeyButton, "Refresh"), left: 8)), top: 10),
             Gap(Caption("Receiver", 12), top: 16),
             Styled(LinkPrimaryAddressText, 12, wrap: true)), left: 24);
         var body = Gap(new Grid(), top: 18);

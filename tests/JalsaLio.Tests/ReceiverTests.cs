@@ -1,7 +1,8 @@
 /*
  * The receiver over real sockets on 127.0.0.1: each test starts a JalsaLioServer on its class's
  * free port with a fresh storage folder in the sandbox and a clock it can move, and plays the phone
- * with the stand-in's PhoneClient (stubs/PhoneStandIn).
+ * with the stand-in's PhoneClient (stubs/PhoneStandIn). The saved-capture list lives in the
+ * sandbox's app data, so it holds the captures of earlier tests too.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -14,7 +15,7 @@ using PhoneStandIn;
 namespace JalsaLio.Tests;
 
 /// <summary>
-/// The receiver's jobs (N2, N3, N4, N5, N10) over real sockets on 127.0.0.1, driven by the phone
+/// The receiver's jobs (N2, N3, N4, N5, N9, N10) over real sockets on 127.0.0.1, driven by the phone
 /// stand-in's client.
 /// </summary>
 public class ReceiverJobTests(ReceiverPort port) : IClassFixture<ReceiverPort>
@@ -59,7 +60,7 @@ public class ReceiverJobTests(ReceiverPort port) : IClassFixture<ReceiverPort>
         Assert.Equal(pixels, capture.Pixels);
         Assert.Equal(savedPath, first?.FilePath);
         var state = receiver.Server.GetState();
-        Assert.Equal(1, state.Stats.ImagesReceived);
+        Assert.Equal(receiver.Server.ListSavedCaptures().Count, state.Stats.ImagesReceived);
         Assert.Equal("signed-v2", state.Devices.Single().AuthMode);
     }
 
@@ -114,6 +115,24 @@ public class ReceiverJobTests(ReceiverPort port) : IClassFixture<ReceiverPort>
         Assert.False(File.Exists(newPath));
         Assert.Equal(("cap-9", newPath), await deleted.Task.WaitAsync(Receiver.Timeout));
         Assert.DoesNotContain(receiver.Server.ListSavedCaptures(), capture => capture.FilePath == newPath);
+    }
+
+    [Fact]
+    public async Task ClaimNumberRenameFromTheDesktopIsAnnounced()
+    {
+        await using var receiver = await Receiver.StartAsync(port.Port);
+        using var phone = await receiver.PairAsync("phone");
+        var renamed = new TaskCompletionSource<SavedCapture>();
+        receiver.Server.CaptureRenamed += capture => renamed.TrySetResult(capture);
+        var captureId = "cap-" + Guid.NewGuid().ToString("N");
+        await phone.SendAsync("", [1, 2, 3], Receiver.Capture(captureId, "shot.png", "PNG"));
+
+        var updated = receiver.Server.RenameSavedCapture(captureId, "10985-03-20030800");
+
+        var newPath = Path.Combine(receiver.Storage, "10985-03-20030800.png");
+        Assert.Equal(newPath, updated?.FilePath);
+        Assert.True(File.Exists(newPath));
+        Assert.Equal(newPath, (await renamed.Task.WaitAsync(Receiver.Timeout)).FilePath);
     }
 
     [Fact]
@@ -308,6 +327,35 @@ public class ReceiverRuleTests(ReceiverPort port) : IClassFixture<ReceiverPort>
         Assert.All([delete, rename, select], reply => Assert.Contains("outside the storage folder", (string?)reply["message"]));
         Assert.True(File.Exists(outside));
         Assert.Equal("", receiver.Server.GetState().SelectedFolder);
+    }
+
+    [Fact]
+    public void StorageFolderAtADriveRootTakesItsSubfolders()
+    {
+        var root = Path.GetPathRoot(TestSandbox.Root)!;
+        var server = new JalsaLioServer(root, port.Port, "captures");
+
+        Assert.Equal("captures", server.GetState().SelectedFolder);
+    }
+
+    [Fact]
+    public async Task CaptureCountersFollowTheSavedListAfterADeleteAndARestart()
+    {
+        await using var receiver = await Receiver.StartAsync(port.Port);
+        using var phone = await receiver.PairAsync("phone");
+        await phone.SendAsync("", [1, 2, 3], Receiver.Capture("", "kept.png", "PNG"));
+        var deleted = (string)(await phone.SendAsync("", [4, 5], Receiver.Capture("", "gone.png", "PNG")))["savedPath"]!;
+        await phone.SendAsync("delete", fields: new() { ["savedPath"] = deleted });
+
+        var restarted = new JalsaLioServer(receiver.Storage, port.Port, "");
+
+        foreach (var server in new[] { receiver.Server, restarted })
+        {
+            var saved = server.ListSavedCaptures();
+            var stats = server.GetState().Stats;
+            Assert.Equal(saved.Count, stats.ImagesReceived);
+            Assert.Equal(saved.Sum(capture => Math.Max(0L, capture.DataLength)), stats.BytesReceived);
+        }
     }
 
     [Fact]

@@ -113,8 +113,6 @@ public sealed class JalsaLioServer
     private long _pairingExpiresAt;
     private IReadOnlyList<string> _addresses = [];
     private LanTransportSummary? _networkSummary;
-    private long _imagesReceived;
-    private long _bytesReceived;
     private DateTimeOffset? _startedAt;
     private CancellationTokenSource? _cts;
     private TcpListener? _listener;
@@ -231,8 +229,8 @@ public sealed class JalsaLioServer
                 Devices = devices,
                 Stats = new ServerStats
                 {
-                    ImagesReceived = _imagesReceived,
-                    BytesReceived = _bytesReceived,
+                    ImagesReceived = _captures.Count,
+                    BytesReceived = _captures.Sum(capture => Math.Max(0L, capture.DataLength)),
                     ConnectedDevices = devices.Count(device => device.Connected),
                     TrustedDevices = _trusted.Count,
                     StartedAt = _startedAt,
@@ -398,7 +396,8 @@ public sealed class JalsaLioServer
 
     /// <summary>
     /// Renames the capture's file in its folder; a name without an extension keeps the old one.
-    /// Returns the updated record, or null when the capture, its file or the name is unusable.
+    /// Returns the updated record, or null when the capture, its file or the name is unusable; a
+    /// rename raises CaptureRenamed, as the phone's does.
     /// </summary>
     public SavedCapture? RenameSavedCapture(string captureId, string newName)
     {
@@ -408,7 +407,13 @@ public sealed class JalsaLioServer
             record = _captures.FirstOrDefault(capture => capture.CaptureId == captureId);
         }
 
-        return record is null ? null : RenameCapture(record, newName);
+        var updated = record is null ? null : RenameCapture(record, newName);
+        if (updated is not null)
+        {
+            CaptureRenamed?.Invoke(updated);
+        }
+
+        return updated;
     }
 
     /// <summary>
@@ -960,8 +965,6 @@ public sealed class JalsaLioServer
         lock (_lock)
         {
             _captures.Insert(0, saved);
-            _imagesReceived++;
-            _bytesReceived += body.LongLength;
             if (_trusted.TryGetValue(header.DeviceId, out var trust))
             {
                 trust.ImagesReceived++;
@@ -1325,7 +1328,7 @@ public sealed class JalsaLioServer
         fullPath = Path.GetFullPath(Path.Combine(_storagePath, path));
         var root = Path.TrimEndingDirectorySeparator(_storagePath);
         return PathEquals(fullPath, root)
-            || fullPath.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+            || fullPath.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool PathEquals(string left, string right) =>
