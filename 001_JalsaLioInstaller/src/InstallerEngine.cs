@@ -514,7 +514,7 @@ public sealed class InstallerEngine
 
         foreach (var path in _deferredDeleteDirectories)
         {
-            var command = $"/c for /l %i in (1,1,30) do @if exist \"{path}\" (rmdir /s /q \"{path}\" 2>nul & if not exist \"{path}\" exit /b 0 & timeout /t 1 /nobreak >nul)";
+            var command = $"/c for /l %i in (1,1,30) do @if exist \"{path}\" (rmdir /s /q \"{path}\" 2>nul & (if not exist \"{path}\" exit /b 0) & timeout /t 1 /nobreak >nul)";
             RunProcess("cmd.exe", command, wait: false, timeoutMilliseconds: 120000);
         }
     }
@@ -1426,9 +1426,9 @@ public sealed class InstallerEngine
 
     /// <summary>
     /// Deletes every known install folder plus the running executable's folder, but only folders
-    /// whose last segment is an app folder name. A folder containing the running executable is
-    /// emptied except for that file and recorded for deferred deletion, because a running
-    /// executable cannot delete itself.
+    /// whose last segment is an app folder name and that lie under an allowed root. A folder
+    /// containing the running executable is emptied except for that file and recorded for deferred
+    /// deletion, because a running executable cannot delete itself.
     /// </summary>
     private void RemoveInstalledFiles()
     {
@@ -1445,7 +1445,7 @@ public sealed class InstallerEngine
 
         foreach (var directory in directories.Distinct(StringComparer.OrdinalIgnoreCase))
         {
-            if (!IsSafeInstallFolder(directory))
+            if (!IsSupportedTargetDirectory(directory))
             {
                 continue;
             }

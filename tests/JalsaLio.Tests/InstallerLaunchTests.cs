@@ -41,6 +41,32 @@ public class InstallerLaunchTests
         Assert.False(File.Exists(trustStore));
     }
 
+    [Fact]
+    public void SilentUninstallRunFromAnAppNamedFolderOutsideTheInstallRootsLeavesItAlone()
+    {
+        // The uninstaller also cleans its own folder, so it runs here from a copy of the .NET host
+        // placed in a downloads folder that carries an app folder name.
+        var dotnetRoot = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(object).Assembly.Location)!, "..", "..", ".."));
+        var folder = Path.Combine(TestSandbox.Root, "Downloads", "JalsaLio");
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(dotnetRoot, "host"), "*", SearchOption.AllDirectories)
+                     .Concat(Directory.EnumerateFiles(Path.GetDirectoryName(typeof(object).Assembly.Location)!))
+                     .Append(Path.Combine(dotnetRoot, "dotnet")))
+        {
+            var copy = Path.Combine(folder, Path.GetRelativePath(dotnetRoot, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
+        File.WriteAllText(Path.Combine(folder, "notes.txt"), "user data");
+        var tests = Path.ChangeExtension(typeof(InstallerLaunchTests).Assembly.Location, null);
+
+        using var uninstaller = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(folder, "dotnet"),
+            ["exec", "--runtimeconfig", tests + ".runtimeconfig.json", "--depsfile", tests + ".deps.json", typeof(Program).Assembly.Location, "--silent-uninstall"]))!;
+        uninstaller.WaitForExit();
+
+        Assert.Equal(0, uninstaller.ExitCode);
+        Assert.True(File.Exists(Path.Combine(folder, "notes.txt")));
+    }
+
     [Theory]
     [InlineData(new[] { "--uninstall", "--silent-uninstall" }, "setup.exe", InstallerLaunchAction.SilentUninstall)]
     [InlineData(new[] { "/S", "/QUIET" }, "Uninstall JalsaLio Desktop.exe", InstallerLaunchAction.SilentInstall)]
