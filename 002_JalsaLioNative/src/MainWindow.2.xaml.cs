@@ -163,12 +163,13 @@ public partial class MainWindow : Window
             AboutCopyrightText.Text = $"© {copyrightEndYear} Dorladex Tech. All rights reserved.";
         }
         UpdateQrScannerUi(_qrScannerService.IsConnected, _qrScannerService.DeviceName);
-        // The image is only re-zoomed when the viewer is visible, has a real size, and is showing
-        // the latest capture, live updates or full screen; otherwise a resize leaves the user's
-        // transform alone.
+        // The image is only re-zoomed when the viewer is visible, is not being panned, has a real
+        // size, and is showing the latest capture, live updates or full screen; otherwise a resize
+        // leaves the user's transform alone.
         CaptureViewerImage.SizeChanged += (_, e) =>
         {
             if (CaptureViewer.Visibility != Visibility.Visible ||
+                _isPanningCaptureViewer ||
                 e.NewSize.Width <= 0 ||
                 e.NewSize.Height <= 0 ||
                 !(_captureViewerShowsLatest || _captureViewerLiveUpdates || _isCaptureViewerFullScreen))

@@ -65,9 +65,10 @@ public partial class MainWindow : Window
             return;
         }
         
-        // These base values are the start pose; because every animation uses FillBehavior.Stop,
-        // the properties fall back to these base values when their clocks end, so the completion
-        // handler must write the final values itself.
+        // These base values are the start pose; the movement animations use FillBehavior.Stop, so
+        // the properties fall back to these base values when their clocks end, and the completion
+        // handler must write the final values itself. The shorter fade holds its end value until
+        // then, so the dialog does not vanish between the two.
         LinkDeviceDialog.Opacity = 0;
         LinkDialogScaleTransform.ScaleX = .900;
         LinkDialogScaleTransform.ScaleY = 0.900;
@@ -80,7 +81,7 @@ public partial class MainWindow : Window
         var opacityAnimation = new DoubleAnimation(0d, 1d, opacityDuration)
         {
             EasingFunction = easing,
-            FillBehavior = FillBehavior.Stop
+            FillBehavior = FillBehavior.HoldEnd
         };
         var scaleXAnimation = new DoubleAnimation(.900, 1, moveDuration)
         {

@@ -48,12 +48,13 @@ public partial class MainWindow : Window
     private void OnDashboardContentSizeChanged(object sender, SizeChangedEventArgs e) => UpdateDashboardViewportMetrics();
     private void OnDashboardScrollViewerSizeChanged(object sender, SizeChangedEventArgs e) => UpdateDashboardViewportMetrics();
     /// <summary>
-    /// Resets zoom only when the viewer is shown, has a real size and is in latest, live-update or
-    /// full-screen mode; a zero-size pass during layout is ignored.
+    /// Resets zoom only when the viewer is shown, has a real size, is not being panned and is in
+    /// latest, live-update or full-screen mode; a zero-size pass during layout is ignored.
     /// </summary>
     private void OnCaptureViewerSizeChanged(object sender, SizeChangedEventArgs e)
     {
         if (CaptureViewer.Visibility == Visibility.Visible
+            && !_isPanningCaptureViewer
             && e.NewSize.Width > 0
             && e.NewSize.Height > 0
             && (_captureViewerShowsLatest || _captureViewerLiveUpdates || _isCaptureViewerFullScreen))

@@ -449,9 +449,11 @@ public partial class MainWindow
         QrRenameToastBanner.BorderBrush = (System.Windows.Media.Brush)FindResource(isSuccess ? "SuccessBrush" : "RedBrush");
         QrRenameToastBanner.Visibility = Visibility.Visible;
 
-        // Each call starts its own 3.5-second timer. Stopping the timer inside its Tick handler
-        // makes it fire only once, after which the banner hides.
-        var timer = new System.Windows.Threading.DispatcherTimer
+        // Each call stops the previous toast's timer and starts its own 3.5-second timer, so a
+        // newer message gets its full time. Stopping the timer inside its Tick handler makes it
+        // fire only once, after which the banner hides.
+        _qrRenameToastTimer?.Stop();
+        var timer = _qrRenameToastTimer = new System.Windows.Threading.DispatcherTimer
         {
             Interval = TimeSpan.FromSeconds(3.5)
         };

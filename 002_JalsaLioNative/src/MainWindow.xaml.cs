@@ -124,6 +124,7 @@ public partial class MainWindow : WpfWindow
     private System.Drawing.Icon? _trayIconAsset;
     private DispatcherTimer? _pairingExpiryTimer;
     private DispatcherTimer? _runtimeStatusTimer;
+    private DispatcherTimer? _qrRenameToastTimer;
     private ServerState? _lastState;
     private CaptureReceived? _lastCapture;
     private SavedCapture? _latestSavedCapture;

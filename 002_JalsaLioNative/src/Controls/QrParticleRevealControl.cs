@@ -48,8 +48,9 @@ public sealed class QrParticleRevealControl : FrameworkElement
         _accentBrush.Freeze();
         _emberBrush.Freeze();
         // CompositionTarget.Rendering is a static event, so an unloaded control would otherwise
-        // keep receiving frames and stay referenced.
-        Unloaded += (_, _) => StopRenderingHook();
+        // keep receiving frames and stay referenced; a reveal cut short this way is finished at
+        // once, so the code is left whole and RevealCompleted still fires.
+        Unloaded += (_, _) => CompleteImmediately();
     }
 
     public void PlayReveal(QRCodeData data, Color inkColor, Color accentColor, bool immediate = false)

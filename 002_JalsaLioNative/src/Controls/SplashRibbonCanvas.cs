@@ -1,7 +1,7 @@
 /*
  * Draws a decorative splash background: translucent corner ribbons, a soft glow, two diamond
  * outlines and 18 drifting dots, all painted in OnRender. The animation state is two numbers.
- * _timeline runs once from 0 to 1 for the entrance sweep, and _streamPhase loops from 0 to 1 to
+ * _timeline runs once from 0 to 1 for the entrance sweep, and _streamPhase grows steadily to
  * move the dots. A CompositionTarget.Rendering handler advances both from a Stopwatch on every
  * frame; it is hooked only while the control is loaded and motion is allowed. SetTheme swaps whole
  * sets of frozen brushes and pens, and PlayEntrance either restarts the entrance or, under reduced
@@ -38,7 +38,7 @@ namespace JalsaLio.Native.Controls
         /// </summary>
         private double _timeline = 1;
         /// <summary>
-        /// Always kept in [0, 1) by the modulo in OnRendering.
+        /// Grows without wrapping; OnRender wraps each dot's own step into [0, 1).
         /// </summary>
         private double _streamPhase;
         private double _lastSeconds;
@@ -168,8 +168,9 @@ namespace JalsaLio.Native.Controls
                 _timeline = Math.Min(1, _timeline + delta / 0.95);
             }
 
-            // The phase grows 0.22 per second, so one loop takes about 4.5 s.
-            _streamPhase = (_streamPhase + delta * 0.22) % 1.0;
+            // The phase grows 0.22 per second, so one loop takes about 4.5 s. It is not wrapped
+            // here: each dot wraps its own step, so no dot jumps when a loop ends.
+            _streamPhase += delta * 0.22;
             // Redraws on every frame even after the entrance ends, because the dots keep moving.
             InvalidateVisual();
         }

@@ -56,6 +56,11 @@ internal sealed class QrScannerService : IQrScannerService, IDisposable
     /// Keyed by device id, so a re-announced id overwrites its entry instead of adding a duplicate.
     /// </summary>
     private readonly Dictionary<string, DeviceInformation> _availableScanners = new();
+    /// <summary>
+    /// Lets one connection attempt run at a time, so a second Added event waits and then finds the
+    /// claim made by the first.
+    /// </summary>
+    private readonly SemaphoreSlim _connectGate = new(1, 1);
 
     // Keyboard Wedge / USB HID Emulation
     private readonly StringBuilder _keyBuffer = new();
@@ -151,14 +156,16 @@ internal sealed class QrScannerService : IQrScannerService, IDisposable
 
     /// <summary>
     /// Walks the known scanners in dictionary order and stops at the first successful claim.
-    /// Exceptions are caught here because an async void method cannot pass them to its caller.
+    /// Exceptions are caught here because an async void method cannot pass them to its caller; a
+    /// claim that fails to enable is released, so key-wedge input and later attempts go on.
     /// </summary>
     private async void TryConnectToPosScannerAsync()
     {
-        if (_claimedScanner != null) return;
-
+        await _connectGate.WaitAsync();
         try
         {
+            if (_claimedScanner != null) return;
+
             foreach (var kvp in _availableScanners)
             {
                 var scanner = await BarcodeScanner.FromIdAsync(kvp.Key);
@@ -181,6 +188,11 @@ internal sealed class QrScannerService : IQrScannerService, IDisposable
         catch (Exception ex)
         {
             _logger.Write("[QR SCANNER] Failed to claim POS Scanner: " + ex.Message);
+            DisconnectPosScanner();
+        }
+        finally
+        {
+            _connectGate.Release();
         }
     }
 
@@ -338,6 +350,8 @@ internal sealed class QrScannerService : IQrScannerService, IDisposable
             {
                 app.Dispatcher.Invoke(() =>
                 {
+                    // A scanner claimed while the query ran keeps its status.
+                    if (_claimedScanner != null) return;
                     if (!string.IsNullOrEmpty(genericScannerName))
                     {
                         UpdateConnectionStatus(true, genericScannerName);
@@ -348,7 +362,7 @@ internal sealed class QrScannerService : IQrScannerService, IDisposable
                     }
                 });
             }
-            else
+            else if (_claimedScanner == null)
             {
                 if (!string.IsNullOrEmpty(genericScannerName))
                 {
@@ -408,13 +422,25 @@ internal sealed class QrScannerService : IQrScannerService, IDisposable
     /// <summary>
     /// Opens every port that is not already open at 9600 baud, 8 data bits, no parity and one stop
     /// bit, whatever device is attached. Ports that fail to open are skipped and tried again on the
-    /// next CheckDevices call.
+    /// next CheckDevices call; held ports that were unplugged are released first, so they are
+    /// opened again once they return.
     /// </summary>
     private void ScanSerialPorts()
     {
         try
         {
             string[] ports = SerialPort.GetPortNames();
+            foreach (var gone in _openSerialPorts.Where(p => !p.IsOpen || !ports.Contains(p.PortName, StringComparer.OrdinalIgnoreCase)).ToList())
+            {
+                _openSerialPorts.Remove(gone);
+                try
+                {
+                    gone.Dispose();
+                }
+                catch
+                {
+                }
+            }
             for (int i = 0; i < ports.Length; i++)
             {
                 var portName = ports[i];
@@ -487,11 +513,14 @@ internal sealed class QrScannerService : IQrScannerService, IDisposable
         if (_disposed) return;
         _disposed = true;
 
-        // If stopping the watcher throws, claim release is skipped and cleanup continues with the
-        // serial ports.
+        // Stop is only valid while the watcher runs; if it throws anyway, claim release is skipped
+        // and cleanup continues with the serial ports.
         try
         {
-            _deviceWatcher?.Stop();
+            if (_deviceWatcher?.Status is DeviceWatcherStatus.Started or DeviceWatcherStatus.EnumerationCompleted)
+            {
+                _deviceWatcher.Stop();
+            }
             DisconnectPosScanner();
         }
         catch
