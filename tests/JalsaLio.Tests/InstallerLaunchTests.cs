@@ -65,6 +65,7 @@ public class InstallerLaunchTests
 
         Assert.Equal(0, uninstaller.ExitCode);
         Assert.True(File.Exists(Path.Combine(folder, "notes.txt")));
+        Directory.Delete(folder, recursive: true);
     }
 
     [Theory]
