@@ -115,7 +115,7 @@ public sealed class InstallerEngine
         try
         {
             var fullPath = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
-            return IsSafeInstallFolder(fullPath) && IsUnderAllowedInstallRoot(fullPath);
+            return HasAppFolderName(fullPath) && IsUnderAllowedInstallRoot(fullPath);
         }
         catch
         {
@@ -615,7 +615,7 @@ public sealed class InstallerEngine
         if (!string.IsNullOrWhiteSpace(processPath))
         {
             var processDir = Path.GetDirectoryName(processPath);
-            if (!string.IsNullOrWhiteSpace(processDir) && IsSafeInstallFolder(processDir))
+            if (!string.IsNullOrWhiteSpace(processDir) && HasAppFolderName(processDir))
             {
                 return processDir;
             }
@@ -1473,7 +1473,7 @@ public sealed class InstallerEngine
             return;
         }
 
-        if (!IsSafeInstallFolder(path))
+        if (!HasAppFolderName(path))
         {
             return;
         }
@@ -1490,12 +1490,12 @@ public sealed class InstallerEngine
     /// Compares only the last path segment, so any folder with one of the three names passes this
     /// check wherever it is located.
     /// </summary>
-    private static bool IsSafeInstallFolder(string path)
+    private static bool HasAppFolderName(string path)
     {
-        var normalized = Path.GetFileName(Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar));
-        return normalized.Equals(AppName, StringComparison.OrdinalIgnoreCase) ||
-               normalized.Equals("JalsaLio", StringComparison.OrdinalIgnoreCase) ||
-               normalized.Equals("jalsalio-desktop", StringComparison.OrdinalIgnoreCase);
+        var folderName = Path.GetFileName(Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar));
+        return folderName.Equals(AppName, StringComparison.OrdinalIgnoreCase) ||
+               folderName.Equals("JalsaLio", StringComparison.OrdinalIgnoreCase) ||
+               folderName.Equals("jalsalio-desktop", StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool IsUnderAllowedInstallRoot(string fullPath)

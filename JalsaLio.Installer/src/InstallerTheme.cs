@@ -147,8 +147,8 @@ internal static class InstallerTheme
         var brush = new LinearGradientBrush(
             (Color)ColorConverter.ConvertFromString(startHex),
             (Color)ColorConverter.ConvertFromString(endHex),
-            new System.Windows.Point(0, 0),
-            new System.Windows.Point(0.45, 1));
+            new Point(0, 0),
+            new Point(0.45, 1));
         brush.Freeze();
         resources[key] = brush;
     }

@@ -3,7 +3,7 @@ using JalsaLio.Installer;
 namespace JalsaLio.Tests;
 
 /// <summary>
-/// The installer's start and silent modes (jobs I3, I4) and the rules they rest on.
+/// The installer's start and silent modes and the rules they rest on.
 /// </summary>
 public class InstallerLaunchTests
 {

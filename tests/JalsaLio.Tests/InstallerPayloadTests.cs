@@ -4,7 +4,7 @@ using JalsaLio.Installer;
 namespace JalsaLio.Tests;
 
 /// <summary>
-/// The installer carries the real app as its embedded payload.zip (job I5) and extracts it (job I1).
+/// The installer carries the real app as its embedded payload.zip and extracts it.
 /// </summary>
 public class InstallerPayloadTests
 {

@@ -332,10 +332,9 @@ public sealed class InstallerStageCanvas : FrameworkElement
                 }
             }
 
-            // Despite the name, this scales the radius, between 0.56 and 1.0 of the node's base
-            // size.
-            var alphaPulse = 0.78 + (0.22 * Math.Sin((_time * 2.2) + node.Phase));
-            var r = node.Radius * alphaPulse;
+            // Scales the radius between 0.56 and 1.0 of the node's base size.
+            var radiusPulse = 0.78 + (0.22 * Math.Sin((_time * 2.2) + node.Phase));
+            var r = node.Radius * radiusPulse;
             var brush = node.Tone switch
             {
                 0 => _particleCrimson,
