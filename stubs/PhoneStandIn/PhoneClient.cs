@@ -1,5 +1,5 @@
 /*
- * The phone's side of the receiver protocol, as JalsaLioServer (002_JalsaLioNative) implements
+ * The phone's side of the receiver protocol, as JalsaLioServer (JalsaLio.Native) implements
  * it: CPS1 frames over TCP, pairing with the 6-digit code or the QR token, frames authenticated
  * by session token or, with a P-256 key, by a signed header (auth v2), captures with their
  * SHA-256, heartbeat datagrams with their HMAC, and the discovery datagram.
