@@ -1,5 +1,5 @@
 /*
- * Puts the controls that MainWindow.7 creates into the window, in code. The window content is the
+ * Puts the controls from MainWindow.Controls.cs into the window, in code. The window content is the
  * outer border around WindowContentGrid, whose first column is SidebarColumn and whose first row
  * is the 60-unit top bar; WorkspaceScaleTransform scales the whole grid. ContentScrollViewer fills
  * the cell beside the sidebar and under the top bar and hosts ContentRoot with the five views. The
