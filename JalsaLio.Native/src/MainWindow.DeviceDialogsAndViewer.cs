@@ -549,12 +549,12 @@ public partial class MainWindow : System.Windows.Window
         // A scale of zero or less is read as 1, so the factor below never divides by zero.
         var currentScale = matrix.M11 <= 0 ? 1.0 : matrix.M11;
         var nextScale = e.Delta > 0
-            ? Math.Min(8.0, currentScale * 1.3)
-            : Math.Max(1.0, currentScale / 1.3);
+            ? Math.Min(PreviewMaxZoom, currentScale * PreviewZoomStep)
+            : Math.Max(PreviewMinZoom, currentScale / PreviewZoomStep);
 
         // Returning to 1x resets to the identity matrix instead of scaling, which also removes any
         // pan offset left from zooming about the cursor.
-        if (Math.Abs(nextScale - 1.0) < 0.001)
+        if (Math.Abs(nextScale - PreviewMinZoom) < 0.001)
         {
             transform.Matrix = System.Windows.Media.Matrix.Identity;
             e.Handled = true;
@@ -604,7 +604,7 @@ public partial class MainWindow : System.Windows.Window
         {
             ApplyFixedPreviewZoom(
                 CaptureViewerImage,
-                1.3,
+                LivePreviewFixedZoom,
                 retryAfterLayout: true);
         }
         else
@@ -740,7 +740,7 @@ public partial class MainWindow : System.Windows.Window
         ShowCaptureViewer(
             FilePreviewImage.Source,
             selectedCapture.FileName,
-            $"{selectedCapture.DeviceName} | {FormatBytes(selectedCapture.DataLength)} | fits to current screen",
+            $"{selectedCapture.DeviceName} | {FormatBytes(selectedCapture.DataLength)} | {CaptureViewerFitText}",
             showsLatest: false,
             liveUpdates: false,
             captureId: selectedCapture.CaptureId,
@@ -766,14 +766,14 @@ public partial class MainWindow : System.Windows.Window
 
         var transform = EnsurePreviewTransform(FilePreviewImage);
         var matrix = transform.Matrix;
-        if (matrix.M11 > 1)
+        if (matrix.M11 > PreviewMinZoom)
         {
             transform.Matrix = System.Windows.Media.Matrix.Identity;
             return;
         }
 
         var point = e.GetPosition(FilePreviewImage);
-        matrix.ScaleAt(8, 8, point.X, point.Y);
+        matrix.ScaleAt(PreviewMaxZoom, PreviewMaxZoom, point.X, point.Y);
         transform.Matrix = matrix;
     }
 

@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             // put.
             var focusScreen = new System.Windows.Point(e.NewSize.Width / 2, e.NewSize.Height / 2);
             var transform = System.Windows.Media.Matrix.Identity;
-            transform.ScaleAt(1.3, 1.3, focusScreen.X, focusScreen.Y);
+            transform.ScaleAt(LivePreviewFixedZoom, LivePreviewFixedZoom, focusScreen.X, focusScreen.Y);
             EnsurePreviewTransform(CaptureViewerImage).Matrix = transform;
         }
     }

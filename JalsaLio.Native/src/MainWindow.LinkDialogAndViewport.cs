@@ -76,7 +76,7 @@ public partial class MainWindow : Window
         // Opacity runs 360 ms while scale and offset run 440 ms, so the fade settles before the
         // movement does.
         var opacityDuration = new Duration(TimeSpan.FromMilliseconds(360));
-        var moveDuration = new Duration(TimeSpan.FromMilliseconds(440));
+        var moveDuration = new Duration(TimeSpan.FromMilliseconds(LinkEntranceDurationMilliseconds));
         var easing = new CubicEase { EasingMode = EasingMode.EaseOut };
         var opacityAnimation = new DoubleAnimation(0d, 1d, opacityDuration)
         {
@@ -168,7 +168,7 @@ public partial class MainWindow : Window
 
         // The exit is shorter than the entrance, 220 ms with ease-in, and ends at scale 0.93 and
         // offset 12 rather than returning exactly to the entrance start pose.
-        var duration = new Duration(TimeSpan.FromMilliseconds(220));
+        var duration = new Duration(TimeSpan.FromMilliseconds(LinkExitDurationMilliseconds));
         var easing = new CubicEase { EasingMode = EasingMode.EaseIn };
         var opacityAnimation = new DoubleAnimation(currentOpacity, 0, duration)
         {
@@ -779,7 +779,6 @@ public partial class MainWindow : Window
 
             const double sectionSpacing = 20;
             const double desktopGridMinHeight = 410;
-            const double desktopGridMaxHeight = 650;
             // For example a viewport height of 800 with paddings 10 and 28 leaves 762; subtracting
             // a 68 header and 20 spacing gives 674, which the clamp reduces to 650.
             var fittedGridHeight = viewportHeight - (verticalPadding + bottomPadding);
@@ -787,7 +786,7 @@ public partial class MainWindow : Window
             DashboardContentGrid.Height = Math.Clamp(
                 fittedGridHeight - headerHeight - sectionSpacing,
                 desktopGridMinHeight,
-                desktopGridMaxHeight);
+                MaxDashboardSplitHeight);
         }
 
         if (DashboardPreviewColumn is not null && DashboardPreviewBorder is not null)

@@ -180,7 +180,7 @@ public partial class MainWindow : Window
             var centerX = e.NewSize.Width / 2;
             var centerY = e.NewSize.Height / 2;
             var defaultTransform = Matrix.Identity;
-            defaultTransform.ScaleAt(1.3, 1.3, centerX, centerY);
+            defaultTransform.ScaleAt(LivePreviewFixedZoom, LivePreviewFixedZoom, centerX, centerY);
             EnsurePreviewTransform(CaptureViewerImage).Matrix = defaultTransform;
         };
         CaptureViewerViewport.SizeChanged += (_, e) =>

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
             // result to 280–650. Example: viewport 900, pads 24 + 24 and header 82 give 742, which
             // clamps to 650. A very short viewport still gets 280, so the content can exceed the
             // viewport.
-            var filesContentHeight = Math.Clamp(viewportHeight - (topPad + bottomPad) - filesHeaderHeight - 28, 280, 650);
+            var filesContentHeight = Math.Clamp(viewportHeight - (topPad + bottomPad) - filesHeaderHeight - 28, 280, MaxFilesSplitHeight);
             FilesSplitGrid.MinHeight = filesContentHeight;
             FilesSplitGrid.MaxHeight = filesContentHeight;
             FilesSplitGrid.Height = filesContentHeight;
