@@ -182,7 +182,7 @@ namespace JalsaLio.Native
             }
         }
 
-        private void OpenCaptureFileFromList(object sender, RoutedEventArgs e)
+        private void ShowCaptureInFolderFromList(object sender, RoutedEventArgs e)
         {
             // Buttons in the saved-captures list carry their SavedCapture in Tag, and a click
             // reveals that file in its folder.

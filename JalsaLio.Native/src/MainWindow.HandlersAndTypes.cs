@@ -193,8 +193,8 @@ public partial class MainWindow : Window
             // The hover shape is inset 4 pixels left and right and 1 pixel top and bottom with a
             // radius of 4; for a 268×46 item that is (4, 1, 260, 44).
             using var path = RoundedRect(new Rectangle(4, 1, e.Item.Width - 8, e.Item.Height - 2), 4);
-            using var brush2 = new SolidBrush(MenuHover);
-            e.Graphics.FillPath(brush2, path);
+            using var hoverBrush = new SolidBrush(MenuHover);
+            e.Graphics.FillPath(hoverBrush, path);
         }
 
         protected override void OnRenderItemImage(System.Windows.Forms.ToolStripItemImageRenderEventArgs e)

@@ -731,7 +731,7 @@ public partial class MainWindow
 
     /// <summary>
     /// A SavedCapture row: thumbnail, file name, device, day badge and size, and a button that
-    /// hands the capture in Tag to OpenCaptureFileFromList, which shows the file in its folder.
+    /// hands the capture in Tag to ShowCaptureInFolderFromList, which shows the file in its folder.
     /// </summary>
     private DataTemplate CaptureRowTemplate()
     {
@@ -746,7 +746,7 @@ public partial class MainWindow
         thumbnail.SetValue(UIElement.ClipToBoundsProperty, true);
         thumbnail.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 10, 0));
         thumbnail.SetValue(DockPanel.DockProperty, DockSide.Left);
-        var open = RowButton("Folder", OpenCaptureFileFromList, new Binding());
+        var open = RowButton("Folder", ShowCaptureInFolderFromList, new Binding());
         open.SetValue(FrameworkElement.ToolTipProperty, "Show in folder");
         open.SetValue(FrameworkElement.MarginProperty, new Thickness(8, 0, 0, 0));
         open.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);

@@ -647,27 +647,27 @@ public partial class MainWindow : Window
         var availableHeight = Math.Max(320, logicalHeight - 60);
         // ScrollViewer may fire effective-value callbacks while its logical
         // viewport still belongs to the previous display mode.
-        var viewportAfterScaleChange = !workspaceScaleChanged
+        var useViewportWidth = !workspaceScaleChanged
             && ContentScrollViewer.ViewportWidth > 0
             && Math.Abs(ContentScrollViewer.ViewportWidth - availableWidth) <= 32;
-        var measuredViewportAfterScaleChange = !workspaceScaleChanged
+        var useActualWidth = !workspaceScaleChanged
             && ContentScrollViewer.ActualWidth > 0
             && Math.Abs(ContentScrollViewer.ActualWidth - availableWidth) <= 32;
         // The ScrollViewer's own viewport width is preferred, then its rendered width, but only if
         // the scale did not just change and the value lies within 32 of the computed width; with
         // an available width of 1000, a viewport of 983 is used, while a stale 1300 is replaced by
         // 1000.
-        var viewportWidth = viewportAfterScaleChange
+        var viewportWidth = useViewportWidth
             ? ContentScrollViewer.ViewportWidth
-            : measuredViewportAfterScaleChange
+            : useActualWidth
                 ? ContentScrollViewer.ActualWidth
                 : availableWidth;
         // The height is chosen by the same rule and tolerance as the width.
-        var viewportHeightAfterScaleChange = !workspaceScaleChanged && ContentScrollViewer.ViewportHeight > 0 && Math.Abs(ContentScrollViewer.ViewportHeight - availableHeight) <= 32;
-        var measuredViewportHeightAfterScaleChange = !workspaceScaleChanged && ContentScrollViewer.ActualHeight > 0 && Math.Abs(ContentScrollViewer.ActualHeight - availableHeight) <= 32;
-        var viewportHeight = viewportHeightAfterScaleChange
+        var useViewportHeight = !workspaceScaleChanged && ContentScrollViewer.ViewportHeight > 0 && Math.Abs(ContentScrollViewer.ViewportHeight - availableHeight) <= 32;
+        var useActualHeight = !workspaceScaleChanged && ContentScrollViewer.ActualHeight > 0 && Math.Abs(ContentScrollViewer.ActualHeight - availableHeight) <= 32;
+        var viewportHeight = useViewportHeight
             ? ContentScrollViewer.ViewportHeight
-            : measuredViewportHeightAfterScaleChange
+            : useActualHeight
                 ? ContentScrollViewer.ActualHeight
                 : availableHeight;
         // Above MaxWorkspaceContentWidth the content gets that fixed width and is centered; below
@@ -680,9 +680,9 @@ public partial class MainWindow : Window
         ContentRoot.HorizontalAlignment = useWorkspaceMaxWidth
             ? HorizontalAlignment.Center
             : HorizontalAlignment.Stretch;
-        // The Captures layout is updated whatever page is visible, and the height limit it returns
-        // later sizes the dashboard QR preview.
-        var filesColumnHeightLimit = UpdateFilesLayout(desktopWorkspaceWidth, viewportHeight, verticalPadding, bottomPadding);
+        // The Captures layout is updated whatever page is visible, and the preview width it returns
+        // later sizes the dashboard preview.
+        var filePreviewWidth = UpdateFilesLayout(desktopWorkspaceWidth, viewportHeight, verticalPadding, bottomPadding);
 
         // Device and About layouts are only recomputed while their page is visible, and everything
         // after the dashboard check applies only to the dashboard.
@@ -797,19 +797,19 @@ public partial class MainWindow : Window
                 ? desktopWorkspaceWidth
                 : Math.Max(360, desktopWorkspaceWidth * (2d / 3d) - 16);
             // A fixed square preview is only used side by side, on a card at least 600 wide, with
-            // a positive height limit; a 1200 workspace gives a 784 card, 784 minus 280 is 504,
+            // a positive preview width; a 1200 workspace gives a 784 card, 784 minus 280 is 504,
             // and a limit of 450 yields a 450 square in a 474 column.
             if (!stacked
                 && rawDashboardCardWidth >= 600
-                && filesColumnHeightLimit > 0)
+                && filePreviewWidth > 0)
             {
-                var squareQrSize = Math.Min(
-                    filesColumnHeightLimit,
+                var squarePreviewSize = Math.Min(
+                    filePreviewWidth,
                     Math.Max(260, rawDashboardCardWidth - 280));
-                DashboardPreviewColumn.Width = new GridLength(squareQrSize + 24, GridUnitType.Pixel);
-                DashboardPreviewBorder.MinWidth = squareQrSize;
-                DashboardPreviewBorder.MaxWidth = squareQrSize;
-                DashboardPreviewBorder.Width = squareQrSize;
+                DashboardPreviewColumn.Width = new GridLength(squarePreviewSize + 24, GridUnitType.Pixel);
+                DashboardPreviewBorder.MinWidth = squarePreviewSize;
+                DashboardPreviewBorder.MaxWidth = squarePreviewSize;
+                DashboardPreviewBorder.Width = squarePreviewSize;
                 DashboardPreviewBorder.HorizontalAlignment = HorizontalAlignment.Left;
             }
             else

@@ -367,8 +367,8 @@ public partial class MainWindow : Window
 
     private void UpdateDeviceCardLayout(double availableWidth)
     {
-        UpdateCardGridWidth(DeviceList, availableWidth);
-        UpdateCardGridWidth(BlockedDeviceList, availableWidth);
+        UpdateCardGridColumns(DeviceList, availableWidth);
+        UpdateCardGridColumns(BlockedDeviceList, availableWidth);
     }
 
     /// <summary>
@@ -376,7 +376,7 @@ public partial class MainWindow : Window
     /// null and nothing changes. A width of 600 gives 2 columns and 640 gives 3. Columns is
     /// assigned only when it differs, which avoids needless relayouts.
     /// </summary>
-    private static void UpdateCardGridWidth(ItemsControl? list, double availableWidth)
+    private static void UpdateCardGridColumns(ItemsControl? list, double availableWidth)
     {
         if (list is null || availableWidth <= 0)
             return;

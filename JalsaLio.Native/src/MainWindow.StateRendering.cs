@@ -331,13 +331,13 @@ public partial class MainWindow : Window
 
         // Holds the display names of connected devices, falling back to the Id, with duplicates
         // removed ignoring case. The list shows a placeholder when none are connected.
-        var distinctAddresses = state.Devices
+        var connectedDeviceNames = state.Devices
             .Where(device => device.Connected)
             .Select(device => string.IsNullOrWhiteSpace(device.Name) ? device.Id : device.Name)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
-        AddressList.ItemsSource = distinctAddresses.Length > 0
-            ? distinctAddresses
+        AddressList.ItemsSource = connectedDeviceNames.Length > 0
+            ? connectedDeviceNames
             : new[] { "No Android device connected" };
         LinkPrimaryAddressText.Text = LanTransportInspector.FormatPrimaryLinkBadge(
             state.Running,
@@ -478,14 +478,14 @@ public partial class MainWindow : Window
     private DeviceRow CreateDeviceRow(Models.DeviceSummary device)
     {
         var blocked = device.IsBlocked;
-        var wasConnected = device.Connected;
-        var statusText = blocked ? "Blocked" : wasConnected ? "Connected" : "Offline";
+        var isConnected = device.Connected;
+        var statusText = blocked ? "Blocked" : isConnected ? "Connected" : "Offline";
         var statusBg = blocked
             ? (System.Windows.Media.Brush)FindResource("RedSoftBrush")
-            : wasConnected ? (System.Windows.Media.Brush)FindResource("SuccessSoftBrush") : (System.Windows.Media.Brush)FindResource("SurfaceStrongBrush");
+            : isConnected ? (System.Windows.Media.Brush)FindResource("SuccessSoftBrush") : (System.Windows.Media.Brush)FindResource("SurfaceStrongBrush");
         var statusFg = blocked
             ? (System.Windows.Media.Brush)FindResource("RedTextBrush")
-            : wasConnected ? (System.Windows.Media.Brush)FindResource("SuccessTextBrush") : (System.Windows.Media.Brush)FindResource("MutedBrush");
+            : isConnected ? (System.Windows.Media.Brush)FindResource("SuccessTextBrush") : (System.Windows.Media.Brush)FindResource("MutedBrush");
 
         var authMode = device.AuthMode switch
         {
