@@ -140,14 +140,13 @@ namespace JalsaLio.Native
 
         private Button CreateToastButton(string text, bool primary)
         {
-            var button = new Button
+            return new Button
             {
                 Content = text, MinWidth = 74, MinHeight = 30, Height = 30,
                 Padding = new Thickness(12, 0, 12, 0),
                 Style = (Style)FindResource(primary ? "PrimaryButton" : typeof(Button)),
                 FontSize = 12, FontWeight = FontWeights.Bold, Effect = null
             };
-            return button;
         }
 
         /// <summary>

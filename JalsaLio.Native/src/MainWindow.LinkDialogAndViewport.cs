@@ -70,8 +70,8 @@ public partial class MainWindow : Window
         // handler must write the final values itself. The shorter fade holds its end value until
         // then, so the dialog does not vanish between the two.
         LinkDeviceDialog.Opacity = 0;
-        LinkDialogScaleTransform.ScaleX = .900;
-        LinkDialogScaleTransform.ScaleY = 0.900;
+        LinkDialogScaleTransform.ScaleX = 0.9;
+        LinkDialogScaleTransform.ScaleY = 0.9;
         LinkDialogTranslateTransform.Y = 18;
         // Opacity runs 360 ms while scale and offset run 440 ms, so the fade settles before the
         // movement does.
@@ -83,12 +83,12 @@ public partial class MainWindow : Window
             EasingFunction = easing,
             FillBehavior = FillBehavior.HoldEnd
         };
-        var scaleXAnimation = new DoubleAnimation(.900, 1, moveDuration)
+        var scaleXAnimation = new DoubleAnimation(0.9, 1, moveDuration)
         {
             EasingFunction = easing,
             FillBehavior = FillBehavior.Stop
         };
-        var scaleYAnimation = new DoubleAnimation(.900, 1, moveDuration)
+        var scaleYAnimation = new DoubleAnimation(0.9, 1, moveDuration)
         {
             EasingFunction = easing,
             FillBehavior = FillBehavior.Stop
@@ -175,12 +175,12 @@ public partial class MainWindow : Window
             EasingFunction = easing,
             FillBehavior = FillBehavior.Stop
         };
-        var scaleXAnimation = new DoubleAnimation(currentScale, .930, duration)
+        var scaleXAnimation = new DoubleAnimation(currentScale, 0.93, duration)
         {
             EasingFunction = easing,
             FillBehavior = FillBehavior.Stop
         };
-        var scaleYAnimation = new DoubleAnimation(currentScale, .930, duration)
+        var scaleYAnimation = new DoubleAnimation(currentScale, 0.93, duration)
         {
             EasingFunction = easing,
             FillBehavior = FillBehavior.Stop

@@ -38,7 +38,6 @@ using WpfControlsPanel = System.Windows.Controls.Panel;
 using WpfDrawing = System.Windows.Media.Drawing;
 using WpfFontFamily = System.Windows.Media.FontFamily;
 using WpfImage = System.Windows.Controls.Image;
-using WpfMederia = System.Windows.Media;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfPath = System.Windows.Shapes.Path;
 using WpfMouseButton = System.Windows.Input.MouseButton;
@@ -48,12 +47,10 @@ using WpfRect = System.Windows.Rect;
 using WpfScrollViewer = System.Windows.Controls.ScrollViewer;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfWindow = System.Windows.Window;
-using WpfStyles = System.Windows.Media.Brushes;
 using WpfWindowStyle = System.Windows.WindowStyle;
 using WpfWindowState = System.Windows.WindowState;
 using WpfTabControl = System.Windows.Controls.TabControl;
 using WpfListBox = System.Windows.Controls.ListBox;
-using WpfWindowsFormsControl = System.Windows.Controls.Control;
 
 namespace JalsaLio.Native;
 

@@ -99,7 +99,7 @@ public sealed class QrParticleRevealControl : FrameworkElement
                 // swapped coordinates and a changed seed gives the third.
                 double noiseA = (hash & 0xFFFF) / 65535.0;
                 double noiseB = ((hash >> 16) & 0xFFFF) / 65535.0;
-                double noiseC = (HashCoords(col, row, _revealGeneration ^ unchecked((int)0x517CC1B7)) & 0xFFFF) / 65535.0;
+                double noiseC = (HashCoords(col, row, _revealGeneration ^ 0x517CC1B7) & 0xFFFF) / 65535.0;
 
                 double dx = targetX - 0.5;
                 double dy = targetY - 0.5;

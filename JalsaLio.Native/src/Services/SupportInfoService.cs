@@ -8,7 +8,6 @@
  */
 using System;
 using System.Linq;
-using System.Linq;
 using System.Text;
 using JalsaLio.Native.Models;
 using JalsaLio.Native.Services.Interfaces;
