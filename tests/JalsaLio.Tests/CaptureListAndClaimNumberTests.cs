@@ -5,7 +5,7 @@ using JalsaLio.Native.Services;
 namespace JalsaLio.Tests;
 
 /// <summary>
-/// The rules the captures list (job N6) and the claim-number rename (job N9) rest on; the window
+/// The rules the captures list and the claim-number rename rest on; the window
 /// around them cannot run here.
 /// </summary>
 public class CaptureListAndClaimNumberTests

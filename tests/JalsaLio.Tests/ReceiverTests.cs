@@ -15,7 +15,7 @@ using PhoneStandIn;
 namespace JalsaLio.Tests;
 
 /// <summary>
-/// The receiver's jobs (N2, N3, N4, N5, N9, N10) over real sockets on 127.0.0.1, driven by the phone
+/// The receiver's jobs over real sockets on 127.0.0.1, driven by the phone
 /// stand-in's client.
 /// </summary>
 public class ReceiverJobTests(ReceiverPort port) : IClassFixture<ReceiverPort>
